@@ -1,6 +1,6 @@
 using System;
 
-namespace Melmedex.DataModel.Core.Runtime
+namespace Melmedex.DataModel.Core.Model.Expression
 {
     /// <summary>
     /// Value of an expression that reports changes and requests of deletion to its listeners.

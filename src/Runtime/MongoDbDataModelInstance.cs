@@ -3,7 +3,6 @@ using Melmedex.Tools.Common;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using System.Linq;
-using System.Runtime.Remoting.Messaging;
 
 namespace Melmedex.DataModel.Core.Runtime;
 
