@@ -107,14 +107,16 @@ public static class DataModelRepository
     /// <returns></returns>
     public static TypeDefinition? SearchType(Type type)
     {
-
+        // Interfaces and object have no base type, where the search ends.
+        if (type == null)
+            return null;
         TypeDefinition? fork = GetAllTypes().FirstOrDefault(t => t.InternalType == type);
         if (fork != null)
             return fork;
 
         foreach (var iinterf in type.GetInterfaces())
         {
-            TypeDefinition? extended = GetAllTypes().FirstOrDefault(t => t.InternalType == type);
+            TypeDefinition? extended = GetAllTypes().FirstOrDefault(t => t.InternalType == iinterf);
 
             if (extended != null)
                 return extended;
