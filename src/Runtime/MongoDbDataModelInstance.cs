@@ -58,6 +58,9 @@ public class MongoDbDataModelInstance : DataModelInstance
         {
             _objects.InsertOne(obj.ToDocument());
         });
+        // The ObjectInstance constructor set the default values before the document existed.
+        foreach (var prop in definition.GetAllProperties())
+            obj.SetPropertyValue(prop.Name, prop.DefaultValue);
 
         return obj;
     }

@@ -5,10 +5,11 @@ using Xunit;
 namespace Melmedex.DataModel.Core.Tests;
 
 /// <summary>
-/// Tests that use the process-wide ServiceCollection run one at a time.
+/// Tests that use the process-wide ServiceCollection run one at a time, beside one MongoDB
+/// stand-in.
 /// </summary>
 [CollectionDefinition("services", DisableParallelization = true)]
-public class ServicesCollection
+public class ServicesCollection : ICollectionFixture<MongoStandIn>
 {
 }
 
