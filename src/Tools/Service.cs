@@ -21,11 +21,11 @@ namespace Melmedex.Tools.Common
     /// </summary>
     public abstract class Service : IDisposable
     {
-        public ServiceSettings Settings { get; }
-
+        /// <summary>
+        /// Each service keeps its own settings, of its own settings type.
+        /// </summary>
         protected Service(ServiceSettings settings)
         {
-            Settings = settings;
         }
 
         /// <summary>

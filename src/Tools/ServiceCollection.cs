@@ -33,10 +33,18 @@ namespace Melmedex.Tools.Common
         {
             lock (_services)
             {
-                return _services.TryGetValue(typeof(T), out var service)
-                    ? service as T
-                    : _services.Values.OfType<T>().FirstOrDefault();
+                return Find(typeof(T)) as T;
             }
+        }
+
+        /// <summary>
+        /// The service added under this type, else the first one of this type.
+        /// </summary>
+        private Service Find(Type type)
+        {
+            return _services.TryGetValue(type, out var service)
+                ? service
+                : _services.Values.FirstOrDefault(s => s.GetType().IsOrInheritsFrom(type));
         }
 
         /// <summary>
@@ -46,27 +54,23 @@ namespace Melmedex.Tools.Common
         {
             lock (_services)
             {
-                foreach (var service in _services.Values.ToList())
+                foreach (var service in _services.Values)
                 {
-                    Initialize(service, new HashSet<Service>());
+                    Initialize(service);
                 }
             }
         }
 
-        private void Initialize(Service service, HashSet<Service> path)
+        private void Initialize(Service service)
         {
             if (_initialized.Contains(service))
                 return;
-            if (!path.Add(service))
-                throw new InvalidOperationException($"Services require each other: {service.GetType().Name}.");
             foreach (var requiredType in service.GetServicesRequired())
             {
-                var required = _services.TryGetValue(requiredType, out var found)
-                    ? found
-                    : _services.Values.FirstOrDefault(s => s.GetType().IsOrInheritsFrom(requiredType));
+                var required = Find(requiredType);
                 if (required == null)
                     throw new InvalidOperationException($"{service.GetType().Name} requires {requiredType.Name}, which is not in the service collection.");
-                Initialize(required, path);
+                Initialize(required);
             }
             service.Initialize();
             _initialized.Add(service);
