@@ -20,24 +20,25 @@ function collection(db, name) {
   return colls.get(name);
 }
 
+// True when the object has operator keys, such as an update's $set or a filter's $gt.
+function hasOperators(obj) {
+  return Object.keys(obj).some((k) => k.startsWith("$"));
+}
+
 // The fields a filter fixes by equality, which an upsert copies into the new document.
 function equalities(filter) {
   const doc = {};
   for (const [key, value] of Object.entries(filter || {})) {
     const plain = value === null || typeof value !== "object" || value instanceof Date || value instanceof ObjectId
-      || !Object.keys(value).some((k) => k.startsWith("$"));
+      || !hasOperators(value);
     if (!key.startsWith("$") && plain) doc[key] = value;
     else if (key === "$and") value.forEach((f) => Object.assign(doc, equalities(f)));
   }
   return doc;
 }
 
-function isOperatorUpdate(u) {
-  return Object.keys(u).some((k) => k.startsWith("$"));
-}
-
 function applyUpdate(doc, u) {
-  if (isOperatorUpdate(u)) {
+  if (hasOperators(u)) {
     mingo.update(doc, u);
     return doc;
   }
