@@ -98,6 +98,12 @@ namespace Melmedex.DataModel.Core
         {
             
             var cacheData = _store.GetObjectById<CacheData>(name);
+            // A name never stored, or already cleaned out, is stored anew with the default validity.
+            if (cacheData == null)
+            {
+                StoreData(name, data);
+                return;
+            }
             cacheData.StoreDate = DateTime.UtcNow;
             cacheData.Data = data;
             

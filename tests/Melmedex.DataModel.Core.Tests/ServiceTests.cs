@@ -65,6 +65,9 @@ public class ServiceTests : IDisposable
         Assert.Equal("old", data);
         Assert.False(cache.RetrieveData("missing", out data));
         Assert.Null(data);
+        cache.UpdateData("missing", "three");
+        Assert.True(cache.RetrieveData("missing", out data));
+        Assert.Equal("three", data);
 
         cache.UpdateData("fresh", "two");
         Assert.True(cache.RetrieveData("fresh", out data));
