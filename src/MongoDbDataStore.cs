@@ -207,11 +207,11 @@ namespace Melmedex.DataModel.Core
                     filter = Builders<BsonDocument>.Filter.And(timeFilter, timeFilter2);
                 }
                 // Lets documents holding DateTime.MinValue, used as an unset time, match as well.
-                // If no bound was set, filter is null when passed to Or.
+                // If no bound was set, only those documents match.
                 if (timeRange.AcceptMinValue)
                 {
                     filter3 = timeFilter2 = Builders<BsonDocument>.Filter.Eq(propName, DateTime.MinValue);
-                    filter = Builders<BsonDocument>.Filter.Or(filter, filter3);
+                    filter = filter == null ? filter3 : Builders<BsonDocument>.Filter.Or(filter, filter3);
                 }
             }
             else if (value is Enum)

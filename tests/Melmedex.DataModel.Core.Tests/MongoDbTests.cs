@@ -61,6 +61,7 @@ public class MongoDbDataStoreTests : IDisposable
         Assert.Equal("d2", Found(new TimeRange { StartTime = day.AddDays(1), EndTime = day.AddDays(3) }));
         Assert.Equal("d2,d3", Found(new TimeRange { StartTime = day.AddDays(1) }));
         Assert.Equal("d1,unset", Found(new TimeRange { EndTime = day.AddDays(2), AcceptMinValue = true }));
+        Assert.Equal("unset", Found(new TimeRange { AcceptMinValue = true }));
         Assert.Equal(new[] { "d1", "d3" }, store.Search<Item>("Shade", Shade.Dark).Select(i => i.Name).OrderBy(n => n));
         store.UpdateProperty("d2", "Shade", Shade.Dark);
         Assert.Equal(Shade.Dark, store.GetObjectById<Item>("d2").Shade);
