@@ -113,7 +113,7 @@ namespace Melmedex.DataModel.Core
                 PropertyInfo propInfo = type.GetProperty(propName);
                 // The stored value's Equals is used, so the boxed types must match. For example,
                 // an int 5 property does not equal a long 5 filter value.
-                return obj != null && propInfo.GetValue(obj).Equals(value);
+                return obj != null && object.Equals(propInfo.GetValue(obj), value);
             };
 
             return new FileSystemSearchFilter
@@ -128,7 +128,7 @@ namespace Melmedex.DataModel.Core
             {
                 PropertyInfo propInfo = type.GetProperty(propName);
                 PropertyInfo propInfo2 = type.GetProperty(propName2);
-                return obj != null && propInfo.GetValue(obj).Equals(value) && propInfo2.GetValue(obj).Equals(value2);
+                return obj != null && object.Equals(propInfo.GetValue(obj), value) && object.Equals(propInfo2.GetValue(obj), value2);
             };
 
             return new FileSystemSearchFilter
@@ -190,14 +190,17 @@ namespace Melmedex.DataModel.Core
         public override void DeleteObjects(SearchFilter filter)
         {
             FileSystemSearchFilter fsFilter = filter as FileSystemSearchFilter;
-            string[] files = Directory.GetFiles(_directory.FullName, "*.bson");
-            foreach (string file in files)
+            lock (_lockDictionary[_directoryName])
             {
-                string bson = File.ReadAllText(file);
-                Object obj = DeserializeDocument(bson, fsFilter.Type);
-                if (fsFilter.FilterFunction(obj))
+                string[] files = Directory.GetFiles(_directory.FullName, "*.bson");
+                foreach (string file in files)
                 {
-                    File.Delete(file);
+                    string bson = File.ReadAllText(file);
+                    Object obj = DeserializeDocument(bson, fsFilter.Type);
+                    if (fsFilter.FilterFunction(obj))
+                    {
+                        File.Delete(file);
+                    }
                 }
             }
         }
@@ -348,24 +351,30 @@ namespace Melmedex.DataModel.Core
 
         public override void PullFromPropertyList<T>(string objectId, string propName, T value)
         {
-            BsonDocument doc = this.GetObjectById<BsonDocument>(objectId);
-            BsonArray list = doc.GetValue(propName).AsBsonArray;
-            // BsonArray.Remove drops only the first equal element. Other duplicates stay.
-            list.Remove(BsonValue.Create(value));
-            doc.Set(propName, list);
+            lock (_lockDictionary[_directoryName])
+            {
+                BsonDocument doc = this.GetObjectById<BsonDocument>(objectId);
+                BsonArray list = doc.GetValue(propName).AsBsonArray;
+                // BsonArray.Remove drops only the first equal element. Other duplicates stay.
+                list.Remove(BsonValue.Create(value));
+                doc.Set(propName, list);
 
-            UpdateObject(objectId, doc);
+                UpdateObject(objectId, doc);
+            }
         }
 
         public override void PushToPropertyList<T>(string objectId, string propName, T value)
         {
-            BsonDocument doc = this.GetObjectById<BsonDocument>(objectId);
-            BsonArray list = doc.GetValue(propName).AsBsonArray;
-            // Values are appended even when already present.
-            list.Add(BsonValue.Create(value));
-            doc.Set(propName, list);
+            lock (_lockDictionary[_directoryName])
+            {
+                BsonDocument doc = this.GetObjectById<BsonDocument>(objectId);
+                BsonArray list = doc.GetValue(propName).AsBsonArray;
+                // Values are appended even when already present.
+                list.Add(BsonValue.Create(value));
+                doc.Set(propName, list);
 
-            UpdateObject(objectId, doc);
+                UpdateObject(objectId, doc);
+            }
         }
     }
 }

@@ -46,8 +46,12 @@ public static class StoreChecks
         Assert.Equal(new[] { "y", "z" }, b.Tags);
 
         Assert.Equal(3, store.Count());
+        // An object whose searched property is null is no match, and does not stop the search.
+        store.StoreObject("n", new Item { Size = 2 });
+        Assert.Equal("C", Names(store.Search<Item>("Size", 2, "Name", "C")));
         store.DeleteObject("a");
         store.DeleteObjects(store.CreateSearchFilter<Item>("Name", "C"));
+        store.DeleteObject("n");
         Assert.Equal("B2", Names(store.GetAllObjects<Item>()));
         store.Clear();
         Assert.Equal(0, store.Count());
