@@ -231,6 +231,8 @@ public static class DataModelRepository
     public static DataModelInstance? CreateDataModel(string dataModelName)
     {
         var dataModelDef = GetDataModelDefinitionFromName(dataModelName);
+        if (dataModelDef == null)
+            return null;
         var dmType = Type.GetType(dataModelDef.Settings.Type);
         var instance = Activator.CreateInstance(dmType, dataModelDef.Settings, dataModelDef) as DataModelInstance;
         _dataModelInstances.TryAdd(instance.Id, instance);
@@ -246,6 +248,8 @@ public static class DataModelRepository
     public static DataModelInstance? CreateDataModel(string id, string dataModelName)
     {
         var dataModelDef = GetDataModelDefinitionFromName(dataModelName);
+        if (dataModelDef == null)
+            return null;
         var dmType = Type.GetType(dataModelDef.Settings.Type);
         var instance = Activator.CreateInstance(dmType, dataModelDef.Settings,id, dataModelDef) as DataModelInstance;
         _dataModelInstances.TryAdd(instance.Id, instance);

@@ -34,6 +34,7 @@ public class DataModelTypeTests
         Assert.Equal("int", DataModelRepository.SearchType(typeof(int)).Name);
         Assert.Equal("object[]", DataModelRepository.SearchType(typeof(List<int>)).Name);
         Assert.Equal("object", DataModelRepository.SearchType(typeof(short)).Name);
+        Assert.Null(DataModelRepository.SearchType(typeof(IDisposable)));
         Assert.Equal("BaseType", DataModelRepository.SearchType(typeof(DerivedBase)).Name);
     }
 
