@@ -38,7 +38,9 @@ public class MemoryDataModelInstance : DataModelInstance
 
     public override ObjectInstance GetObjectById(string id)
     {
-        return _objects[id];
+        ObjectInstance? obj = null;
+        _objects.TryGetValue(id, out obj);
+        return obj;
     }
 
     public override object GetPropertyValue(string objectId, string propertyName)
@@ -57,7 +59,9 @@ public class MemoryDataModelInstance : DataModelInstance
         if (!_objectsValues.TryGetValue(objectId, out propValues))
         {
             propValues = new MemoryPropertiesValue();
-            _objectsValues.TryAdd(objectId, propValues);
+            // Another thread may have added the object's values first: use that container.
+            if (!_objectsValues.TryAdd(objectId, propValues))
+                propValues = _objectsValues[objectId];
         }
 
         propValues.SetValue(propertyName, val);
