@@ -189,7 +189,6 @@ namespace Melmedex.DataModel.Core
                 var timeRange = value as TimeRange;
                 FilterDefinition<BsonDocument> timeFilter = null;
                 FilterDefinition<BsonDocument> timeFilter2 = null;
-                FilterDefinition<BsonDocument> filter3 = null;
 
                 // Creates the time filter
                 if (timeRange.StartTime.HasValue)
@@ -210,8 +209,8 @@ namespace Melmedex.DataModel.Core
                 // If no bound was set, only those documents match.
                 if (timeRange.AcceptMinValue)
                 {
-                    filter3 = timeFilter2 = Builders<BsonDocument>.Filter.Eq(propName, DateTime.MinValue);
-                    filter = filter == null ? filter3 : Builders<BsonDocument>.Filter.Or(filter, filter3);
+                    var minValueFilter = Builders<BsonDocument>.Filter.Eq(propName, DateTime.MinValue);
+                    filter = filter == null ? minValueFilter : Builders<BsonDocument>.Filter.Or(filter, minValueFilter);
                 }
             }
             else if (value is Enum)
@@ -227,9 +226,9 @@ namespace Melmedex.DataModel.Core
 
         private IEnumerable<Object> DeserializeDocuments(IEnumerable<BsonDocument> bsonDocuments, Type wantedType)
         {
-            // The result is unused; LookupClassMap is called for its side effect of mapping
-            // wantedType before deserialising.
-            var map = BsonClassMap.LookupClassMap(wantedType);
+            // LookupClassMap is called for its side effect of mapping wantedType before
+            // deserialising.
+            BsonClassMap.LookupClassMap(wantedType);
             foreach (var bsonDocument in bsonDocuments)
             {
                 object wantedObj = null;
@@ -252,7 +251,6 @@ namespace Melmedex.DataModel.Core
                 {
                     yield return wantedObj;
                 }
-                wantedObj = null;
             }
         }
 
@@ -439,8 +437,7 @@ namespace Melmedex.DataModel.Core
             {
                 // An estimate from collection metadata, counting documents of every type; it may
                 // differ from an exact count.
-                var result = Objects.EstimatedDocumentCount();
-                return result;
+                return Objects.EstimatedDocumentCount();
             });
         }
     }
