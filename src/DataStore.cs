@@ -235,7 +235,7 @@ namespace Melmedex.DataModel.Core
         public EnumerableSegment<T> GetAllObjects<T>(int? count, IDictionary<string, object> filters=null, SortOrder sortOrder = SortOrder.Ascending, string continuousToken = null)
         {
             var segment = GetAllObjects(typeof(T), count, filters, sortOrder, continuousToken);
-            return new EnumerableSegment<T>() { Collection = segment.Collection.Cast<T>(), ContinuousToken = segment.ContinuousToken }; ;
+            return new EnumerableSegment<T>() { Collection = segment.Collection.Cast<T>(), ContinuousToken = segment.ContinuousToken };
         }
 
         /// <summary>

@@ -26,8 +26,7 @@ namespace Melmedex.DataModel.Core
 
         public FileSystemDataStore(FileSystemDataStoreSettings settings) : base(settings)
         {
-            string dir = settings.Directory;
-            _directory = new DirectoryInfo(dir);
+            _directory = new DirectoryInfo(settings.Directory);
             if (!_directory.Exists)
             {
                 _directory.Create();
@@ -95,7 +94,7 @@ namespace Melmedex.DataModel.Core
             BsonClassMap.LookupClassMap(type);
             try
             {
-                object obj = BsonSerializer.Deserialize(bson, (typeof(object)));
+                object obj = BsonSerializer.Deserialize(bson, typeof(object));
                 if (obj.GetType().IsOrInheritsFrom(type))
                     return obj;
             }
@@ -241,7 +240,7 @@ namespace Melmedex.DataModel.Core
             {
                 foreach (var obj in filters)
                 {
-                    propFilters.Add(type.GetProperty(obj.Key), obj.Value as Object);
+                    propFilters.Add(type.GetProperty(obj.Key), obj.Value);
                 }
             }
 
@@ -277,30 +276,19 @@ namespace Melmedex.DataModel.Core
                     default:
                         throw new NotImplementedException();
                 }
-                switch (sortOrder)
-                {
-                    case SortOrder.Ascending:
-                        fileNames = fileNames.SkipWhile(f => starterFile.CompareTo(f) >= 0).ToList();
-                        break;
-                    case SortOrder.Descending:
-                        fileNames = fileNames.SkipWhile(f => starterFile.CompareTo(f) <= 0).ToList();
-                        break;
-                    default:
-                        throw new NotImplementedException();
-                }
             }
 
             var objects = new List<Object>();
 
-            string Token = null;
+            string token = null;
             foreach (string file in fileNames)
             {
                 string fileName = Path.GetFileName(file);
-                string curObjectId = fileName.Substring(0, fileName.Length - ".bson".Length); ;
+                string curObjectId = fileName.Substring(0, fileName.Length - ".bson".Length);
                 // The token is the id of the last file examined, even when that file was filtered
                 // out or failed to deserialize. It stays null when no files remain, which marks
                 // the end.
-                Token = curObjectId;
+                token = curObjectId;
 
                 string bson = null;
                 lock (_lockDictionary[_directoryName])
@@ -338,7 +326,7 @@ namespace Melmedex.DataModel.Core
 
             return new EnumerableSegment
             {
-                ContinuousToken = Token,
+                ContinuousToken = token,
                 Collection = objects
             };
         }
