@@ -136,12 +136,12 @@ namespace Melmedex.DataModel.Core
 
         public void CleanObsoleteData()
         {
-            var idToremove = new List<string>();
-            foreach(var cachData in _store.GetAllObjects<CacheData>().Where(cd => cd.StoreDate.Add(cd.ValidityDuration) < DateTime.UtcNow))
+            var idsToRemove = new List<string>();
+            foreach(var cacheData in _store.GetAllObjects<CacheData>().Where(cd => cd.StoreDate.Add(cd.ValidityDuration) < DateTime.UtcNow))
             {
-                idToremove.Add(cachData.Id);
+                idsToRemove.Add(cacheData.Id);
             }
-            foreach(var id in idToremove)
+            foreach(var id in idsToRemove)
             {
                 _store.DeleteObject(id);
             }

@@ -110,21 +110,21 @@ public static class DataModelRepository
         // Interfaces and object have no base type, where the search ends.
         if (type == null)
             return null;
-        TypeDefinition? fork = GetAllTypes().FirstOrDefault(t => t.InternalType == type);
-        if (fork != null)
-            return fork;
+        TypeDefinition? match = GetAllTypes().FirstOrDefault(t => t.InternalType == type);
+        if (match != null)
+            return match;
 
-        foreach (var iinterf in type.GetInterfaces())
+        foreach (var interfaceType in type.GetInterfaces())
         {
-            TypeDefinition? extended = GetAllTypes().FirstOrDefault(t => t.InternalType == iinterf);
+            TypeDefinition? interfaceMatch = GetAllTypes().FirstOrDefault(t => t.InternalType == interfaceType);
 
-            if (extended != null)
-                return extended;
+            if (interfaceMatch != null)
+                return interfaceMatch;
         }
 
-        foreach (var iinterf in type.GetInterfaces())
+        foreach (var interfaceType in type.GetInterfaces())
         {
-            var dmInterf = SearchType(iinterf);
+            var dmInterf = SearchType(interfaceType);
             if (dmInterf != null)
                 return dmInterf;
         }
@@ -206,8 +206,8 @@ public static class DataModelRepository
     /// <param name="definition">Definition to unregister.</param>
     public static void UnregisterDataModelDefinition(DataModelDefinition definition)
     {
-        DataModelDefinition? _definition = null;
-        _dataModelDefinitions.TryRemove(definition.Name, out _definition);
+        DataModelDefinition? removed = null;
+        _dataModelDefinitions.TryRemove(definition.Name, out removed);
     }
 
     /// <summary>
